@@ -6,6 +6,9 @@ using System.Xml;
 using Microsoft.VisualStudio.Tools.Build;
 using System.IO;
 using Microsoft.Build.Utilities;
+using System.Reflection.Metadata;
+using System.Reflection.PortableExecutable;
+using System.Runtime.Versioning;
 
 namespace MicroBuild.Signing
 {
@@ -21,80 +24,42 @@ namespace MicroBuild.Signing
     /// <summary>
     /// CertificateMapper is given the name of a certificate and returns the corresponding file(s) that correspond to that certificate.
     /// 
-    /// CertMappings.xml in this directory has all of the mappings performed by this task
+    /// CertificateMappings.xml beside the task assembly has all of the mappings performed by this task
     /// </summary>
-    static class CertificateMapper
+    static partial class CertificateMapper
     {
         /// <summary>
-        /// Static and filled by Initialize, so loading twice in one process causes every mapping to
-        /// count as a duplicate.
+        /// True when the assembly's TargetFrameworkAttribute names .NET Framework 4.5 or later.
         /// </summary>
-        private static IDictionary<CertKey, IList<string>> certMappings = new Dictionary<CertKey, IList<string>>();
-        
-        public static void Initialize(string configPath)
+        internal static bool Is45Assembly(string fileLocation)
         {
-            Logging.LogMessage($"Mapping File: {configPath}");
-
-            var doc = new XmlDocument();
-            doc.Load(configPath);
-            // Every Mapping element must carry both attributes. A blank attribute throws instead
-            // of being skipped.
-            foreach (XmlNode mapping in doc.SelectNodes("//Mappings/Mapping"))
+            using (var peReader = new PEReader(File.OpenRead(fileLocation)))
             {
-                var element = mapping as XmlElement;
-                var authenticode = element.GetRequiredAttribute("Authenticode");
-                var strongName = element.GetRequiredAttribute("StrongName");
-
-                var cert = new CertKey(authenticode, strongName);
-                
-                // Because of CertKey's equality, a clash on either the Authenticode name or the
-                // StrongName name alone counts as a duplicate.
-                if (certMappings.ContainsKey(cert))
+                var reader = peReader.GetMetadataReader();
+                foreach (var handle in reader.GetAssemblyDefinition().GetCustomAttributes())
                 {
-                    Logging.LogMessage($"Authenticode: '{authenticode}'; String Name: '{strongName}'");
-
-                    throw new TaskException(string.Format("Certificate mapping file {0} specified multiple records for Authenticode='{1}' StrongName='{2}'.", doc.BaseURI, authenticode, strongName));
-                }
-
-                var files = new List<string>();
-                foreach (XmlNode file in element.SelectNodes("File"))
-                {
-                    files.Add((file as XmlElement).GetRequiredAttribute("Name"));
-                }
-
-                certMappings.Add(cert, files);
-            }
-        }
-
-        /// <summary>
-        /// Returns the certificate names whose mapped file suffixes match the file's path. Empty
-        /// metadata matches nothing. The HashSet removes repeated names.
-        /// </summary>
-        public static string[] GetCertificates(string authenticode, string strongName, string filename)
-        {
-            var matchingCerts = new HashSet<string>();
-
-            foreach (var cert in certMappings)
-            {
-                if (!string.IsNullOrEmpty(authenticode) && String.Equals(cert.Key.Authenticode, authenticode, StringComparison.OrdinalIgnoreCase))
-                {
-                    // Suffix match ignoring case, so "Foo.dll" also matches "MyFoo.dll".
-                    if (cert.Value.Any(file => filename.EndsWith(file, StringComparison.OrdinalIgnoreCase)))
+                    var attribute = reader.GetCustomAttribute(handle);
+                    if (attribute.Constructor.Kind != HandleKind.MemberReference)
                     {
-                        matchingCerts.Add(cert.Key.Authenticode);
+                        continue;
                     }
-                }
 
-                if (!string.IsNullOrEmpty(strongName) && String.Equals(cert.Key.StrongName, strongName, StringComparison.OrdinalIgnoreCase))
-                {
-                    if (cert.Value.Any(file => filename.EndsWith(file, StringComparison.OrdinalIgnoreCase)))
+                    var constructor = reader.GetMemberReference((MemberReferenceHandle)attribute.Constructor);
+                    if (constructor.Parent.Kind != HandleKind.TypeReference ||
+                        reader.GetString(reader.GetTypeReference((TypeReferenceHandle)constructor.Parent).Name) != nameof(TargetFrameworkAttribute))
                     {
-                        matchingCerts.Add(cert.Key.StrongName);
+                        continue;
                     }
+
+                    // The value blob is a two-byte prolog followed by the framework name.
+                    var value = reader.GetBlobReader(attribute.Value);
+                    value.ReadUInt16();
+                    var framework = new FrameworkName(value.ReadSerializedString());
+                    return framework.Identifier == ".NETFramework" && framework.Version >= new Version(4, 5);
                 }
             }
 
-            return matchingCerts.ToArray();
+            return false;
         }
     }
 

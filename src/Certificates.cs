@@ -28,7 +28,7 @@ namespace MicroBuild.Signing
         {
             if (!string.IsNullOrEmpty(key) && Keys != null && Keys.Any())
             {
-                // A key entry with a null Name throws here rather than being skipped.
+                // A key entry with a null Name never matches, since EqualsIgnoreCase accepts nulls.
                 var matchedKey = Keys.FirstOrDefault(x => x.Name.EqualsIgnoreCase(key));
                 if (matchedKey != null)
                 {

@@ -12,7 +12,7 @@ namespace MicroBuild.Signing
     /// Static signing settings shared across the process; Initialize must set the tools root before
     /// any getter runs, since every path is combined from it.
     /// </summary>
-    public static class MicroBuildSignConfiguration
+    public static partial class MicroBuildSignConfiguration
     {
         internal static string toolsRoot { get; set; }
         internal static SignConfiguration signConfig { get; set; }

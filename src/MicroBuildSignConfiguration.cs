@@ -3,7 +3,6 @@ using Microsoft.Win32;
 using Microsoft.VisualStudio.Tools.Build;
 using System;
 using System.Management;
-using Res = MicroBuild.Signing.Properties.Resources;
 using ESRPClient.Msn.MicroBuild.Signing;
 
 namespace MicroBuild.Signing
@@ -12,39 +11,14 @@ namespace MicroBuild.Signing
     /// Builds the signing service configuration from the task's ESRPSigning and UseBearerToken
     /// strings.
     /// </summary>
-    class MicroBuildSignConfiguration
+    partial class MicroBuildSignConfiguration
     {
         private const string ShareName = @"MicroBuildSigning";
-
-        public static void Initialize(string workingDir)
-        {
-        }
 
         /// <summary>
         /// Enables 'test signing' with random certificates
         /// </summary>
         private static SignConfiguration testConfig;
-
-        /// <summary>
-        /// Gets two certificate files, one for signing executables and DLLs and the other for signing MSIs for binaries and symbols.
-        /// </summary>
-        public static SignConfiguration GetSignConfiguration(string bearerToken, string bearerValue)
-        {
-            // Selection is by substring, so any value containing "PRSign" chooses PRS before the
-            // ESRP check. The test for "True" is case-sensitive.
-            if (bearerToken.Contains("PRSign"))
-            {
-                return GetPrsConfiguration(bearerToken);
-            }
-            else if (bearerToken.Contains("ESRP") && bearerToken.Contains("True"))
-            {
-                return GetESRPConfiguration(bearerValue);
-            }
-
-            // Any other value, including an empty one, yields null. Execute then reads
-            // config.SigningService and Real signing throws.
-            return null;
-        }
 
         /// <summary>
         /// Gets a test signing configuration
