@@ -156,6 +156,7 @@ namespace MicroBuild.Signing
                 var dest = Path.Combine(macSignCertFolder, Path.GetFileName(SigningTarget));
                 Log.LogMessage("Copying '" + SigningTarget + "' to '" + dest + "'");
                 File.Copy(SigningTarget, dest);
+                ZipFile.CreateFromDirectory(macSignCertFolder, macSignCertFolder + ".zip", CompressionLevel.Optimal, false);
             }
 
             else
