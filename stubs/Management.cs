@@ -97,7 +97,7 @@ namespace System.Management
             QueryString = queryString;
         }
 
-        public string QueryString { get; }
+        internal string QueryString { get; }
     }
 
     public class ManagementObjectSearcher : IDisposable
