@@ -39,16 +39,12 @@ namespace MicroBuild.Signing.Tests
 
         /// <summary>
         /// Writes an assembly that targets the given framework, with the ECMA public key (token
-        /// b77a5c561934e089) or with none.
+        /// b77a5c561934e089).
         /// </summary>
-        public static string MakeAssembly(string folder, string name, string framework, bool publicKey = true)
+        public static string MakeAssembly(string folder, string name, string framework)
         {
             var assemblyName = new AssemblyName(name);
-            if (publicKey)
-            {
-                assemblyName.SetPublicKey(new byte[] { 0, 0, 0, 0, 0, 0, 0, 0, 4, 0, 0, 0, 0, 0, 0, 0 });
-            }
-
+            assemblyName.SetPublicKey(new byte[] { 0, 0, 0, 0, 0, 0, 0, 0, 4, 0, 0, 0, 0, 0, 0, 0 });
             var builder = new PersistedAssemblyBuilder(assemblyName, typeof(object).Assembly);
             builder.DefineDynamicModule(name);
             builder.SetCustomAttribute(new CustomAttributeBuilder(typeof(TargetFrameworkAttribute).GetConstructor(new[] { typeof(string) }), new object[] { framework }));
