@@ -40,8 +40,8 @@ namespace MicroBuild.Signing
             SignConfiguration config;
 
             Logging.LogMessage($"PRS Signing configuration:");
-            // The token itself goes to the build log.
-            Logging.LogMessage($"Token  : {bearerToken}");
+            // The token itself is kept out of the build log.
+            Logging.LogMessage("Token  : (hidden)");
             Logging.LogMessage($"Endpoint  : {MicroBuildSigningConfiguration.Configuration.PrsEndpoint}");
 
             // Only absolute http or https endpoints are accepted, and the check happens before any
