@@ -56,9 +56,10 @@ namespace MicroBuild.Signing
         // A wrapper on the logging functions
         public void Log(Verbosity detail, string format, params object[] args)
         {
-            // Formatting happens up front, so a bad format string throws even when the MSBuild
-            // logger is used.
-            String msg = String.Format(format, args);
+            // Text without arguments is taken as it is, as the MSBuild logger does, so braces in it
+            // are kept. With arguments, formatting happens up front, so a bad format string throws
+            // even when the MSBuild logger is used.
+            String msg = args.Length > 0 ? String.Format(format, args) : format;
             if (Logger == null)
             {
                 // Write directly to the console

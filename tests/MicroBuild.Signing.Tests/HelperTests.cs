@@ -19,14 +19,14 @@ namespace MicroBuild.Signing.Tests
             {
                 Logging.LogHelper = new LoggingHelper();
                 Logging.LogWarning("{0} of {1}", 1, 2);
-                Logging.LogHelper.WriteLine("traced");
+                Logging.LogHelper.WriteLine("traced {x}");
             }
             finally
             {
                 Console.SetOut(console);
             }
 
-            Assert.Equal("1 of 2" + Environment.NewLine + "traced" + Environment.NewLine, output.ToString());
+            Assert.Equal("1 of 2" + Environment.NewLine + "traced {x}" + Environment.NewLine, output.ToString());
         }
 
         [Fact]
