@@ -59,7 +59,7 @@ namespace MicroBuild.Signing
                 // Make anything but real signing a non-op with respect to signing files
                 if (!SigningType.EqualsIgnoreCase("real"))
                 {
-                    return true;
+                    return !Log.HasLoggedErrors;
                 }
 
                 // Write .zip file to send to ESRP for signing
@@ -240,10 +240,12 @@ namespace MicroBuild.Signing
             
             if (File.Exists(SigningTarget))
             {
-                Log.LogMessage("Copy '" + zipfile + "' to '" + SigningTarget + "'");
-                // A single-file target is replaced by the whole signed zip, not by the one signed
-                // file inside it.
-                File.Copy(zipfile, SigningTarget, true);
+                Log.LogMessage("Copy '" + Path.GetFileName(SigningTarget) + "' from '" + zipfile + "' to '" + SigningTarget + "'");
+                // A single-file target is replaced by the one signed file inside the signed zip.
+                using (var signedZip = ZipFile.OpenRead(zipfile))
+                {
+                    signedZip.GetEntry(Path.GetFileName(SigningTarget)).ExtractToFile(SigningTarget, true);
+                }
             }
 
             else

@@ -36,7 +36,7 @@ namespace MicroBuild.Signing.Tests
             Assert.True(result, string.Join("\n", engine.Errors));
             using (var signed = ZipFile.OpenRead(zip))
             {
-                Assert.Equal("app.zip", Assert.Single(signed.Entries).FullName);
+                Assert.Equal("Contents/tool", Assert.Single(signed.Entries).FullName);
             }
         }
 
