@@ -85,7 +85,11 @@ namespace MicroBuild.Signing
 
         private static ManagementObject CreateSecurityDescriptor(string[] users)
         {
-            ManagementObject descriptor = new ManagementClass("Win32_SecurityDescriptor").CreateInstance();
+            ManagementObject descriptor = null;
+            using (var descriptorClass = new ManagementClass("Win32_SecurityDescriptor"))
+            {
+                descriptor = descriptorClass.CreateInstance();
+            }
             var aceList = new List<ManagementObject>();
 
             foreach (var u in users)
