@@ -152,9 +152,9 @@ namespace MicroBuild.Signing
             {
                 var filename = Path.GetFullPath(item.ItemSpec);
 
-                // This is a prefix test on full paths, so a sibling such as "binX" also passes
-                // when the binaries path is "bin".
-                if (!filename.StartsWith(binariesPath, StringComparison.OrdinalIgnoreCase) && !filename.StartsWith(intermediatesPath, StringComparison.OrdinalIgnoreCase))
+                // This is a prefix test on full paths that ends at a separator, so a sibling such as
+                // "binX" does not pass when the binaries path is "bin".
+                if (!filename.StartsWith(binariesPath.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) && !filename.StartsWith(intermediatesPath.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                 {
                     Logging.LogError("File {0} is not in one of the expected output locations and cannot be signed.", filename);
                     result = false;
