@@ -182,18 +182,18 @@ namespace MicroBuild.Signing
                 // a sixteen-character string.
                 var pk = assemblyName.GetPublicKeyToken();
 
-                String aseemblyKey = "";
+                String assemblyKey = "";
 
                 for (int i = 0; i < pk.GetLength(0); i++)
                 {
-                    aseemblyKey += string.Format("{0:x2}", pk[i]);
+                    assemblyKey += string.Format("{0:x2}", pk[i]);
                 }
 
-                aseemblyKey = aseemblyKey.Trim();
+                assemblyKey = assemblyKey.Trim();
 
-                if (!string.IsNullOrWhiteSpace(aseemblyKey))
+                if (!string.IsNullOrWhiteSpace(assemblyKey))
                 {
-                    return aseemblyKey;
+                    return assemblyKey;
                 }
                 // An empty token means the assembly is not strong-named.
                 return null;

@@ -162,12 +162,12 @@ namespace MicroBuild.Signing
             else
             {
                 // If whole folders to sign, make sure to state that in the .zip
-                string temp = macSignCertFolder + ".zip";
+                string macSignZip = macSignCertFolder + ".zip";
 
-                Log.LogMessage("Make '" + temp + "' from '" + SigningTarget + "'");
+                Log.LogMessage("Make '" + macSignZip + "' from '" + SigningTarget + "'");
                 Directory.CreateDirectory(MacSignFolder);
                 // The folder's contents go to the zip root without the base directory.
-                ZipFile.CreateFromDirectory(SigningTarget, temp, CompressionLevel.Optimal, false);
+                ZipFile.CreateFromDirectory(SigningTarget, macSignZip, CompressionLevel.Optimal, false);
             }
         }
 
@@ -214,8 +214,8 @@ namespace MicroBuild.Signing
 
             // Invoke ESRP signing
 
-            var s = new PRSLabSigner();
-            s.Sign(records);
+            var signer = new PRSLabSigner();
+            signer.Sign(records);
 
             if (!mySignRecord.Result)
             {
