@@ -82,12 +82,12 @@ namespace MicroBuild.Signing
         {
             var other = obj as CertKey;
 
-            if (other.StrongName.EqualsIgnoreCase(StrongName) && (!String.IsNullOrEmpty(other.StrongName) || !String.IsNullOrEmpty(other.StrongName)))
+            if (other.StrongName.EqualsIgnoreCase(StrongName) && !String.IsNullOrEmpty(other.StrongName))
             {
                 return true;
             }
 
-            if (other.Authenticode.EqualsIgnoreCase(Authenticode) && (!String.IsNullOrEmpty(other.Authenticode) || !String.IsNullOrEmpty(other.Authenticode)))
+            if (other.Authenticode.EqualsIgnoreCase(Authenticode) && !String.IsNullOrEmpty(other.Authenticode))
             {
                 return true;
             }

@@ -136,11 +136,9 @@ namespace MicroBuild.Signing
         internal static string ParseCert(CertType type, string name, string publicKey = null, bool isV45 = false)
         {
             // If it's a number, then it's treated as an actual cert ID
-            var i = 0;
-
             // Numeric names pass straight through, so "400" is used as the ID without consulting
             // the mappings.
-            if (Int32.TryParse(name, out i))
+            if (Int32.TryParse(name, out _))
             {
                 return name;
             }

@@ -79,15 +79,13 @@ namespace MicroBuild.Signing
                 Logging.LogMessage($"ZipFolder: There is no any archive folder.");
                 return;
             }
-            string sourcePath = sources[0].FullName;
-            var directoryInfo = new DirectoryInfo(destinationArchiveFolder);
-            if (!directoryInfo.Exists)
+            var destinationArchiveDir = new DirectoryInfo(destinationArchiveFolder);
+            if (!destinationArchiveDir.Exists)
             {
                 Logging.LogMessage($"ZipFolder: Creating new folder: {destinationArchiveFolder}...");
-                directoryInfo.Create();
+                destinationArchiveDir.Create();
                 Logging.LogMessage($"ZipFolder: Folder is created : {destinationArchiveFolder}.");
             }
-            var destinationArchiveDir = new DirectoryInfo(destinationArchiveFolder);
                 try
                 {
                     foreach (var sourceDir in sources)

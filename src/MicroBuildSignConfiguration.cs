@@ -37,8 +37,6 @@ namespace MicroBuild.Signing
 
         private static SignConfiguration GetPrsConfiguration(string bearerToken)
         {
-            SignConfiguration config;
-
             Logging.LogMessage($"PRS Signing configuration:");
             // The token itself is kept out of the build log.
             Logging.LogMessage("Token  : (hidden)");
@@ -56,7 +54,7 @@ namespace MicroBuild.Signing
 
             // PRS uses the build share, so the share name is passed here and later replaced by the
             // created share.
-            config = new SignConfiguration(
+            return new SignConfiguration(
                 SigningService.PRS,
                 bearerToken,
                 MicroBuildSigningConfiguration.Configuration.ModulePath,
@@ -64,12 +62,10 @@ namespace MicroBuild.Signing
                 MicroBuildSigningConfiguration.Configuration.MicroBuildTimestampService,
                 MicroBuildSigningConfiguration.Configuration.TimestampUrl,
                 ShareName);
-            return config;
         }
 
         private static SignConfiguration GetESRPConfiguration(string bearerTokenValue)
         {
-            SignConfiguration config;
             // Stays empty when no value is supplied, so the configuration never receives null for
             // it.
             string BearerTokenValue = "";
@@ -96,7 +92,7 @@ namespace MicroBuild.Signing
 
             // ESRP receives no token in the second position. Any bearer value goes last, and
             // Execute skips share setup for this service.
-            config = new SignConfiguration(
+            return new SignConfiguration(
                 SigningService.ESRP,
                 null,
                 MicroBuildSigningConfiguration.Configuration.ModulePath,
@@ -110,7 +106,6 @@ namespace MicroBuild.Signing
                 ShareName,
                 MicroBuildSigningConfiguration.Configuration.ESRPEnabled,
                 BearerTokenValue);
-            return config;
         }
     }
 }

@@ -56,7 +56,7 @@ namespace MicroBuild.Signing
         {
             // Logging must be wired up before anything else, because the certificate mapping load
             // logs through it.
-            Logging.LogHelper = new LoggingHelper(this.BuildEngine as IBuildEngine, this.Log);
+            Logging.LogHelper = new LoggingHelper(this.BuildEngine, this.Log);
 
             string assemblyDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             // The mapping file is read from beside the task assembly, not from the project being
